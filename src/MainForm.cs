@@ -383,13 +383,13 @@ namespace ObroVia
             // s.
             RefreshUsbStatus();
 
-            // Minimized plus no taskbar entry avoids a visible flash. Hide must wait for Load,
+            // Minimized plus no taskbar entry avoids a visible flash. Hide must wait for Shown,
             // because Application.Run shows the form after the constructor returns.
             if (startHidden)
             {
                 WindowState = FormWindowState.Minimized;
                 ShowInTaskbar = false;
-                Load += (s, e) => Hide();
+                Shown += (s, e) => Hide();
             }
         }
 

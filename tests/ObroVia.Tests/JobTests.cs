@@ -41,19 +41,23 @@ namespace ObroVia.Tests
         }
 
         [Fact]
-        public void Main_installs_the_agent_answers_the_browser_and_closes_from_its_button()
+        public void Main_with_background_starts_hidden_installs_the_agent_answers_the_browser_and_closes_from_its_button()
         {
             // LocalApplicationData under Mono.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _devices);
             try
             {
-                var agent = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
+                // As autostart launches it: hidden, with the bridge running.
+                var agent = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--BACKGROUND" } }));
                 agent.SetApartmentState(ApartmentState.STA);
                 agent.Start();
                 MainForm form = null;
-                Assert.True(SpinWait.SpinUntil(() => (form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible)) != null, 15000));
-
+                Assert.True(SpinWait.SpinUntil(() => (form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null, 15000));
                 Assert.Contains("\"nextSerial\"", Send("GET", "http://127.0.0.1:18080/status", null, HttpStatusCode.OK));
+                Assert.False((bool)form.Invoke(new Func<bool>(() => form.Visible)));
+
+                form.Invoke(new Action(() => Field<NotifyIcon>(form, "_trayIcon").ContextMenu.MenuItems[0].PerformClick()));
+                Assert.True((bool)form.Invoke(new Func<bool>(() => form.Visible && form.WindowState == FormWindowState.Normal)));
                 string installed = Path.Combine(_devices, "ObroVia", "ObroVia.exe");
                 Assert.True(File.Exists(installed));
                 Assert.Equal("\"" + installed + "\" --background", RunValue());
