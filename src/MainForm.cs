@@ -232,7 +232,7 @@ namespace ObroVia
                         _lblSerialDisplay.Text = "🔢 Próximo Serial en esta PC: #" + newVal.ToString("D6");
                         // Out-of-range values still update the text, but they are kept out of the
                         // spinner, because setting Value outside Minimum..Maximum throws.
-                        if (newVal >= (int)_numSerialInput.Minimum && newVal <= (int)_numSerialInput.Maximum)
+                        if (newVal >= _numSerialInput.Minimum && newVal <= _numSerialInput.Maximum)
                         {
                             _numSerialInput.Value = newVal;
                         }
